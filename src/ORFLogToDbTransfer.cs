@@ -151,6 +151,7 @@ VALUES(
             {
                 logEntryCmd.Connection = targetConn;
                 InitializeLogEntryInsert(logEntryCmd);
+                const int fileNameParameter = 0;
                 // Offset between a source column and its insert parameter for the columns before
                 // the recipient list.
                 const int firstLogEntryParameter = 1;
@@ -168,7 +169,7 @@ VALUES(?, ?);", targetConn))
                     {
                         const int rcptListColumn = 18;
                         const int lineNrColumn = 21;
-                        const int messageColumn = 19;
+                        const int subjectColumn = 19;
 
                         // Lines below firstLineToTransfer were already stored in an earlier run
                         // and are skipped.
@@ -182,9 +183,7 @@ VALUES(?, ?);", targetConn))
                                 logEntryCmd.Transaction = transaction;
                                 recipientCmd.Transaction = transaction;
 
-                                // Index 0 here addresses the FileName parameter of the insert, not
-                                // a log entry ID.
-                                logEntryCmd.Parameters[logEntryIdParameter].Value = logFileName;
+                                logEntryCmd.Parameters[fileNameParameter].Value = logFileName;
                                 // Columns 0 to 17 map to parameters 1 to 18; for example, column
                                 // 17 goes to Sender.
                                 for (int valueIndex = 0; valueIndex < rcptListColumn; ++valueIndex)
@@ -199,7 +198,7 @@ VALUES(?, ?);", targetConn))
                                 // Skipping column 18 removes the offset, so columns 19 onward map
                                 // to the same parameter index: 19 to Subject, 20 to Message, 21 to
                                 // LineNr.
-                                for (int valueIndex = messageColumn; valueIndex < sourceReader.FieldCount; ++valueIndex)
+                                for (int valueIndex = subjectColumn; valueIndex < sourceReader.FieldCount; ++valueIndex)
                                 {
                                     logEntryCmd.Parameters[valueIndex].Value = sourceReader.GetValue(valueIndex);
                                 }
