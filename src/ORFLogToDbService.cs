@@ -62,7 +62,7 @@ namespace ORFLogToDBService
             {
                 // Events carry only the file name relative to this folder, which is what the
                 // provider exposes as table names.
-                _ORFLogFolderWatcher = new System.IO.FileSystemWatcher(Properties.Settings.Default.ORFLogFolder);
+                _ORFLogFolderWatcher = new FileSystemWatcher(Properties.Settings.Default.ORFLogFolder);
                 // Only last-write changes are watched, so a new file is queued once it is written
                 // to.
                 _ORFLogFolderWatcher.NotifyFilter = NotifyFilters.LastWrite;

@@ -8,7 +8,7 @@ namespace ORFLogToDBService
     /// Service installer for the ORF Log store service.
     /// </summary>
     [RunInstaller(true)]
-    public class ORFLogToDbServiceInstaller : System.Configuration.Install.Installer
+    public class ORFLogToDbServiceInstaller : Installer
     {
         /// <summary>
         /// The installer fields are kept as members, but each is needed only long enough to be

@@ -210,8 +210,7 @@ VALUES(?, ?);", targetConn))
                                 // "a@x;b@y" adds two.
                                 if (rcptList.Length > 0)
                                 {
-                                    var recipientArray = rcptList.Split(new char[] { ';' });
-                                    foreach (var recipient in recipientArray)
+                                    foreach (var recipient in rcptList.Split(new char[] { ';' }))
                                     {
                                         recipientCmd.Parameters[logEntryIdParameter].Value = entryId;
                                         recipientCmd.Parameters[emailParameter].Value = recipient;
@@ -249,17 +248,16 @@ VALUES(?, ?);", targetConn))
 
                 // With no stored rows for the file, MAX returns DBNull and the transfer starts
                 // from line 0.
-                const int start = 0;
-                int firstLineToTransfer = start;
+                int firstLineToTransfer = 0;
                 using (var lastTransferCmd = new OleDbCommand("SELECT MAX(LineNr) FROM LogEntry WHERE FileName = ?", 
                     targetConn))
                 {
                     lastTransferCmd.Parameters.Add("FileName", OleDbType.WChar, 50).Value = logFileName;
-                    object dbNull = lastTransferCmd.ExecuteScalar();
-                    if (!(dbNull is System.DBNull))
+                    object lastLineNr = lastTransferCmd.ExecuteScalar();
+                    if (!(lastLineNr is DBNull))
                     {
                         // If the highest stored line is 41, copying resumes at line 42.
-                        firstLineToTransfer = (int)dbNull + 1;
+                        firstLineToTransfer = (int)lastLineNr + 1;
                     }
                 }
 
